@@ -1,5 +1,3 @@
-using Panuon;
-using Panuon.UI.Silver;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;

@@ -1,4 +1,3 @@
-using HDP1160V4S_Ver2.Setting;
 using LiveCharts.Wpf;
 using System;
 using System.Collections.Concurrent;
@@ -8,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using static Panuon.UI.Silver.MessageBoxX;
 
 namespace HDP135V6.Ver11
 {
@@ -160,7 +158,7 @@ namespace HDP135V6.Ver11
             var str_valtag = string.Join(",", deviceData.ValtagDataList_all);
             var str_current = string.Join(",", deviceData.CurrentDataList_all);
             var str_power = string.Join(",", deviceData.PowerDataList_all);
-            MainPanel.SaveToTxt(lines: new List<string>(){ "Valtag:", str_valtag ,"Current:",  str_current , "Power:" ,  str_power });
+            MainPanel.SaveToTxt(strList: new List<string>(){ "Valtag:", str_valtag ,"Current:",  str_current , "Power:" ,  str_power });
         }
 
         private void menuItem_upLoadData_Click(object sender, RoutedEventArgs e)

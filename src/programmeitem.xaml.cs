@@ -1,4 +1,3 @@
-using Panuon.UI.Silver.Core;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
