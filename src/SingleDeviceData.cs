@@ -773,12 +773,12 @@ namespace HDP135V6.Ver11
             if (rt.Item1 && rt.Item2.Any())
             {
                 // byte.Parse throws on text that is not a whole number from 0 to 255. A failed or
-                // empty reply returns 0, not null, and leaves SN unchanged.
+                // empty reply returns null and leaves SN unchanged.
                 var result = byte.Parse(Encoding.Default.GetString(rt.Item2));
                 SN = result;
                 return result;
             }
-            return 0;
+            return null;
         }
         public async Task ShowSN()
         {
