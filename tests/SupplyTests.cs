@@ -1,0 +1,174 @@
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace HDP135V6.Ver11.Tests
+{
+    public class SupplyCommandTests
+    {
+        [Fact]
+        public async Task SetVoltageAndCurrentReachTheSupply()
+        {
+            using var pair = new SerialPair("HDP135V6S");
+            var device = new SingleDeviceData(pair.ProgramEnd);
+            await device.SendVoltag(12.34);
+            await device.SendCurrent(1.5);
+            Assert.Equal(12.34, await device.ReadSetValtag());
+            Assert.Equal(1.5, await device.ReadSetCurrent());
+            device.Close();
+        }
+
+        [Fact]
+        public async Task OutputSwitchesOnAndOff()
+        {
+            using var pair = new SerialPair("HDP135V6S");
+            var device = new SingleDeviceData(pair.ProgramEnd);
+            await device.SendVoltag(5.5);
+            await device.SendOutput(1);
+            Assert.True(await device.ReadOutputState());
+            Assert.Equal(5.5, await device.ReadVoltag());
+            await device.SendOutput(0);
+            Assert.False(await device.ReadOutputState());
+            Assert.Equal(0, await device.ReadVoltag());
+            device.Close();
+        }
+
+        [Fact]
+        public async Task ProtectionSettingsReachTheSupply()
+        {
+            using var pair = new SerialPair("HDP135V6S");
+            var device = new SingleDeviceData(pair.ProgramEnd);
+            await device.SendOVP(30.5);
+            await device.SendOCP(5.25);
+            await device.SendOVPState(1);
+            await device.SendOCPState(0);
+            Assert.Equal(30.5, await device.ReadSetOVP());
+            Assert.Equal(5.25, await device.ReadSetOCP());
+            Assert.True(await device.ReadDeviceOVPState());
+            Assert.False(await device.ReadDeviceOCPState());
+            await device.SendOVPState(0);
+            await device.SendOCPState(1);
+            Assert.False(await device.ReadDeviceOVPState());
+            Assert.True(await device.ReadDeviceOCPState());
+            device.Close();
+        }
+
+        [Fact]
+        public async Task PwmValuesReachTheSupply()
+        {
+            using var pair = new SerialPair("HDP135V6S");
+            var device = new SingleDeviceData(pair.ProgramEnd);
+            await device.SendPWM(1000);
+            await device.SendPWM2(513);
+            // The supply answers in order, so once this reply is in, both PWM frames are served.
+            await device.ReadSN();
+            Assert.Equal(1000, pair.Supply.Pwm1);
+            Assert.Equal(513, pair.Supply.Pwm2);
+            device.Close();
+        }
+    }
+
+    public class SupplyPollTests
+    {
+        [Fact]
+        public async Task LiveReadingsFollowTheSupplyUntilOffline()
+        {
+            using var pair = new SerialPair("HDP135V6S");
+            var device = new SingleDeviceData(pair.ProgramEnd);
+            await device.SendVoltag(10);
+            await device.SendCurrent(2);
+            await device.SendOutput(1);
+            device.BeginCollectDeviceData();
+            Assert.True(await SerialPair.WaitFor(() => device.ConnectState && device.ValtagValue == 10 && device.IsOutPut == true));
+            Assert.True(await SerialPair.WaitFor(() => device.CurrentValue == 2 && device.PowerValue == 20 && device.DeviceSetValtagValue == 10));
+            await device.SendOutput(0);
+            Assert.True(await SerialPair.WaitFor(() => device.IsOutPut == false && device.ValtagValue == 0 && device.PowerValue == 0));
+
+            device.IsDeviceOnLine = false;
+            await Task.Delay(3000);
+            int samples = device.ValtagDataList_all.Count;
+            await Task.Delay(1500);
+            Assert.Equal(samples, device.ValtagDataList_all.Count);
+            device.Close();
+        }
+
+        [Fact]
+        public async Task SilentPortNeverConnects()
+        {
+            using var pair = new SerialPair();
+            var device = new SingleDeviceData(pair.ProgramEnd);
+            device.BeginCollectDeviceData();
+            await Task.Delay(2500);
+            Assert.False(device.ConnectState);
+            Assert.Empty(device.ValtagDataList_all);
+            device.IsDeviceOnLine = false;
+            device.Close();
+        }
+    }
+
+    public class SupplySnTests
+    {
+        [Fact]
+        public async Task SnIsReadAndWritten()
+        {
+            using var pair = new SerialPair("HDP135V6S", 7);
+            var device = new SingleDeviceData(pair.ProgramEnd);
+            Assert.Equal((byte)7, await device.ReadSN());
+            Assert.True(await device.WriteSN(9));
+            Assert.Equal((byte)9, await device.ReadSN());
+            Assert.Equal((byte)9, device.SN);
+            device.Close();
+        }
+
+        [Fact]
+        public async Task SilentPortGivesNoSn()
+        {
+            using var pair = new SerialPair();
+            var device = new SingleDeviceData(pair.ProgramEnd);
+            Assert.Null(await device.ReadSN());
+            device.Close();
+        }
+
+        [Fact]
+        public void CreateSnGivesTheLowestFreeSn()
+        {
+            var taken = new[] { (byte)1, (byte)2, (byte)4 };
+            foreach (var sn in taken)
+            {
+                SingleDeviceData.DeviceDataList.Add(sn, new SingleDeviceData("COM_SN"));
+            }
+            try
+            {
+                Assert.Equal(3, SingleDeviceData.CreateSn());
+            }
+            finally
+            {
+                foreach (var sn in taken)
+                {
+                    SingleDeviceData.DeviceDataList.Remove(sn);
+                }
+            }
+        }
+    }
+
+    public class AdapterTests
+    {
+        [Fact]
+        public void MissingPortDoesNotOpen()
+        {
+            var adapter = new DeviceAdapter_Com(Path.Combine(Path.GetTempPath(), "no-such-port"));
+            Assert.False(adapter.OpenCom());
+        }
+
+        [Fact]
+        public async Task SilentPortGivesNoReply()
+        {
+            using var pair = new SerialPair();
+            var adapter = new DeviceAdapter_Com(pair.ProgramEnd);
+            var reply = await adapter.SendAndRead(new byte[] { 0x02, 0x20 });
+            Assert.False(reply.Item1);
+            Assert.Null(reply.Item2);
+            adapter.CloseCom();
+        }
+    }
+}
