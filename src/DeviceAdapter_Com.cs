@@ -95,11 +95,11 @@ namespace HDP135V6.Ver11
 
                 string str = asciiEncoding.GetString(res.Item2);
                 bool boolRet = false;
-                // With no model remembered, only HDP1160V4S is accepted; once a model is set, only
-                // that same model is accepted on later checks.
+                // With no model remembered, any model that a branch below knows is accepted; once a
+                // model is set, only that same model is accepted on later checks.
                 if (SingleDeviceData.DeviceType == "")
                 {
-                    boolRet = res.Item1 && str == "HDP1160V4S";
+                    boolRet = res.Item1 && new[] { "HDP1160V4S", "HDP180V8S", "HDP1W13V80A70A", "HDP135V6S" }.Contains(str);
                 }
                 else
                 {
@@ -149,10 +149,8 @@ namespace HDP135V6.Ver11
                         SingleDeviceData.MaxOCP = 7;
                         SingleDeviceData.DeviceType = "HDP135V6S";
                     }
+                    AppWindow.SetHeadText(SingleDeviceData.DeviceType);
                 }
-
-                // Runs whether or not the check passed.
-                AppWindow.SetHeadText("HDP1160V4S");
                 return boolRet;
             }
             catch (Exception e)
