@@ -9,7 +9,8 @@ namespace HDP135V6.Ver11.Tests
 {
     /// <summary>
     /// A socat pseudo-terminal pair in its own temporary folder, so that no two tests share link
-    /// names; the program opens one end, and the stand-in supply, when started, serves the other.
+    /// names; the program's Device uses one end, and the stand-in supply, when started, serves
+    /// the other.
     /// </summary>
     public sealed class SerialPair : IDisposable
     {
@@ -18,6 +19,7 @@ namespace HDP135V6.Ver11.Tests
         public string ProgramEnd { get; }
         public string SupplyEnd { get; }
         public PowerSupply Supply { get; }
+        public SingleDeviceData Device { get; }
 
         public SerialPair(string model = null, byte sn = 0)
         {
@@ -29,6 +31,7 @@ namespace HDP135V6.Ver11.Tests
             {
                 Thread.Sleep(50);
             }
+            Device = new SingleDeviceData(ProgramEnd);
             if (model != null)
             {
                 Supply = new PowerSupply(SupplyEnd, model, sn);
@@ -46,6 +49,8 @@ namespace HDP135V6.Ver11.Tests
 
         public void Dispose()
         {
+            Device.IsDeviceOnLine = false;
+            Device.Close();
             Supply?.Dispose();
             socat.Kill();
             socat.WaitForExit();

@@ -10,19 +10,18 @@ namespace HDP135V6.Ver11.Tests
         public async Task SetVoltageAndCurrentReachTheSupply()
         {
             using var pair = new SerialPair("HDP135V6S");
-            var device = new SingleDeviceData(pair.ProgramEnd);
+            var device = pair.Device;
             await device.SendVoltag(12.34);
             await device.SendCurrent(1.5);
             Assert.Equal(12.34, await device.ReadSetValtag());
             Assert.Equal(1.5, await device.ReadSetCurrent());
-            device.Close();
         }
 
         [Fact]
         public async Task OutputSwitchesOnAndOff()
         {
             using var pair = new SerialPair("HDP135V6S");
-            var device = new SingleDeviceData(pair.ProgramEnd);
+            var device = pair.Device;
             await device.SendVoltag(5.5);
             await device.SendOutput(1);
             Assert.True(await device.ReadOutputState());
@@ -30,14 +29,13 @@ namespace HDP135V6.Ver11.Tests
             await device.SendOutput(0);
             Assert.False(await device.ReadOutputState());
             Assert.Equal(0, await device.ReadVoltag());
-            device.Close();
         }
 
         [Fact]
         public async Task ProtectionSettingsReachTheSupply()
         {
             using var pair = new SerialPair("HDP135V6S");
-            var device = new SingleDeviceData(pair.ProgramEnd);
+            var device = pair.Device;
             await device.SendOVP(30.5);
             await device.SendOCP(5.25);
             await device.SendOVPState(1);
@@ -50,21 +48,19 @@ namespace HDP135V6.Ver11.Tests
             await device.SendOCPState(1);
             Assert.False(await device.ReadDeviceOVPState());
             Assert.True(await device.ReadDeviceOCPState());
-            device.Close();
         }
 
         [Fact]
         public async Task PwmValuesReachTheSupply()
         {
             using var pair = new SerialPair("HDP135V6S");
-            var device = new SingleDeviceData(pair.ProgramEnd);
+            var device = pair.Device;
             await device.SendPWM(1000);
             await device.SendPWM2(513);
             // The supply answers in order, so once this reply is in, both PWM frames are served.
             await device.ReadSN();
             Assert.Equal(1000, pair.Supply.Pwm1);
             Assert.Equal(513, pair.Supply.Pwm2);
-            device.Close();
         }
     }
 
@@ -74,7 +70,7 @@ namespace HDP135V6.Ver11.Tests
         public async Task LiveReadingsFollowTheSupplyUntilOffline()
         {
             using var pair = new SerialPair("HDP135V6S");
-            var device = new SingleDeviceData(pair.ProgramEnd);
+            var device = pair.Device;
             await device.SendVoltag(10);
             await device.SendCurrent(2);
             await device.SendOutput(1);
@@ -89,20 +85,17 @@ namespace HDP135V6.Ver11.Tests
             int samples = device.ValtagDataList_all.Count;
             await Task.Delay(1500);
             Assert.Equal(samples, device.ValtagDataList_all.Count);
-            device.Close();
         }
 
         [Fact]
         public async Task SilentPortNeverConnects()
         {
             using var pair = new SerialPair();
-            var device = new SingleDeviceData(pair.ProgramEnd);
+            var device = pair.Device;
             device.BeginCollectDeviceData();
             await Task.Delay(2500);
             Assert.False(device.ConnectState);
             Assert.Empty(device.ValtagDataList_all);
-            device.IsDeviceOnLine = false;
-            device.Close();
         }
     }
 
@@ -112,21 +105,19 @@ namespace HDP135V6.Ver11.Tests
         public async Task SnIsReadAndWritten()
         {
             using var pair = new SerialPair("HDP135V6S", 7);
-            var device = new SingleDeviceData(pair.ProgramEnd);
+            var device = pair.Device;
             Assert.Equal((byte)7, await device.ReadSN());
             Assert.True(await device.WriteSN(9));
             Assert.Equal((byte)9, await device.ReadSN());
             Assert.Equal((byte)9, device.SN);
-            device.Close();
         }
 
         [Fact]
         public async Task SilentPortGivesNoSn()
         {
             using var pair = new SerialPair();
-            var device = new SingleDeviceData(pair.ProgramEnd);
+            var device = pair.Device;
             Assert.Null(await device.ReadSN());
-            device.Close();
         }
 
         [Fact]
