@@ -290,8 +290,9 @@ namespace HDP135V6.Ver11
                                     if (readDeviceSN==null)
                                     {
                                         MessageBox.Show("读取设备序列号指令出错,请更新固件版本");
-                                        // Skips this port for this pass only, so it is tried again
-                                        // on the next scan.
+                                        // Skips this port for this pass only; closing it lets the
+                                        // next scan try it again.
+                                        singleDeviceData.Close();
                                         continue;
                                     }
                                     // An SN of 0, or one already used by another unit, is replaced

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Threading;
 
 namespace HDP135V6.Ver11
@@ -99,8 +100,8 @@ namespace HDP135V6.Ver11
         {
             deviceData.IsRunning= true;
             // The programme runs on a pool thread, so the click returns at once; IsRunning is set
-            // before the task starts so pause and stop act on this run. Pressing again starts a
-            // second run alongside the first.
+            // before the task starts so pause and stop act on this run, and it disables the start
+            // buttons until the run ends.
             Task.Run(async () =>{                await deviceData.ExecProgramDataAsync(false);            });
         }
 
@@ -108,6 +109,15 @@ namespace HDP135V6.Ver11
         {
             deviceData.IsRunning = true;
             Task.Run(async () => { await deviceData.ExecProgramDataAsync(true ); });
+        }
+
+        private void DataGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
+        {
+            // The step values are nullable, so a blanked cell goes back to null.
+            if (e.PropertyType == typeof(double?) && e.Column is DataGridTextColumn column)
+            {
+                ((Binding)column.Binding).Converter = (StringEmptyToNull)FindResource("StringEmptyToNull");
+            }
         }
 
         private void btn_program_pause_Click(object sender, RoutedEventArgs e)
