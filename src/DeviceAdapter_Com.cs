@@ -17,6 +17,7 @@ namespace HDP135V6.Ver11
         public SerialPort serialPort { get; private set; }
 
         private object mLock = new object();
+        private SemaphoreSlim sendAndReadLock = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// With isSim the port is created unconfigured and never given a name, so later opens are
@@ -167,22 +168,31 @@ namespace HDP135V6.Ver11
         /// </summary>
         public async Task<Tuple<bool, byte[]>> SendAndRead(byte[] sendCmd)
         {
-            if (!await SendCmd(sendCmd))
+            // One exchange at a time, so no caller reads another's reply.
+            await sendAndReadLock.WaitAsync();
+            try
             {
-                return new Tuple<bool, byte[]>(false, null);
+                if (!await SendCmd(sendCmd))
+                {
+                    return new Tuple<bool, byte[]>(false, null);
+                }
+                byte[] readData = await ReadData();
+                if (readData == null || !readData.Any())
+                {
+                    return new Tuple<bool, byte[]>(false, null);
+                }
+                return new Tuple<bool, byte[]>(true, readData);
             }
-            byte[] readData = await ReadData();
-            if (readData == null || !readData.Any())
+            finally
             {
-                return new Tuple<bool, byte[]>(false, null);
+                sendAndReadLock.Release();
             }
-            return new Tuple<bool, byte[]>(true, readData);
         }
 
         public async Task<bool> SendCmd(byte[] sendCmd)
         {
-            // The lock keeps writes from different callers from interleaving; the reply read is
-            // outside it.
+            // The lock keeps writes from different callers from interleaving; SendAndRead holds
+            // its own lock over both the write and the reply read.
             lock (mLock)
             {
                 if (!OpenCom())

@@ -274,8 +274,9 @@ namespace HDP135V6.Ver11
                         foreach (var com in ComList)
                         {
                             // Ports already added are skipped, and only a true result from
-                            // TestDeviceConnect goes further.
-                            if (!deviceDataDic.ContainsKey(com))
+                            // TestDeviceConnect goes further. The dictionaries are read on the UI
+                            // thread, where they are written.
+                            if (!Dispatcher.Invoke(() => deviceDataDic.ContainsKey(com)))
                             {
                                 SingleDeviceData singleDeviceData = new SingleDeviceData(com,false);
 
@@ -297,9 +298,9 @@ namespace HDP135V6.Ver11
                                     }
                                     // An SN of 0, or one already used by another unit, is replaced
                                     // by a fresh one written to the device.
-                                    if(readDeviceSN==0 || SingleDeviceData.DeviceDataList.ContainsKey((byte)readDeviceSN))
+                                    if(readDeviceSN==0 || Dispatcher.Invoke(() => SingleDeviceData.DeviceDataList.ContainsKey((byte)readDeviceSN)))
                                     {
-                                       byte sn= SingleDeviceData.CreateSn();
+                                       byte sn= Dispatcher.Invoke(() => SingleDeviceData.CreateSn());
                                         if (sn==0)
                                         {
                                             MessageBox.Show("生成序列号异常");
@@ -315,7 +316,7 @@ namespace HDP135V6.Ver11
                         }
 
                         //如果没有检测到设备，则开启模拟设备
-                        if (!deviceDataDic.Any())
+                        if (!Dispatcher.Invoke(() => deviceDataDic.Any()))
                         {
                             AddSimDevice();
                         }

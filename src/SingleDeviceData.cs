@@ -128,6 +128,11 @@ namespace HDP135V6.Ver11
         }
         public string IsPauseString { get; set; }
         public bool ButtonEnable { get; private set; } = true;
+        /// <summary>
+        /// The programme run last started. It is still in progress until this task ends, even
+        /// after a stop has set IsRunning false.
+        /// </summary>
+        public Task ProgrammeRun { get; set; } = Task.CompletedTask;
         private bool isSelectDevice;
         public bool IsSelectdevice
         {
@@ -174,9 +179,9 @@ namespace HDP135V6.Ver11
                 // The voltage cap also keeps set voltage times set current within MaxPower, using
                 // the set current as it stands now. A set current of 0 gives Infinity here, so the
                 // plain MaxValtag clamp applies. With 5 A, 220 / 5 = 44 is above 35.2, so
-                // MaxValtag applies too. A null set current makes the cast below throw.
+                // MaxValtag applies too. A null set current sets no cap, like 0.
                 var sp = MaxPower / setCurrentValue;
-                double spDouble = (double)(sp == null ? (double?)null : sp);
+                double spDouble = sp ?? double.PositiveInfinity;
                 if (spDouble < MaxValtag)
                 {
                     // A null value fails every comparison, so null is stored as is.
@@ -240,9 +245,10 @@ namespace HDP135V6.Ver11
             {
                 // This mirrors the voltage cap: current is held to MaxPower divided by the present
                 // set voltage. At 0 V the quotient is Infinity and MaxCurrent applies. At 35.2 V,
-                // 220 / 35.2 = 6.25 is above 6.2, so MaxCurrent applies.
+                // 220 / 35.2 = 6.25 is above 6.2, so MaxCurrent applies. A null set voltage sets no
+                // cap, like 0 V.
                 var sp = MaxPower / setValtagValue;
-                double spDouble = (double)(sp == null ? (double?)null : sp);
+                double spDouble = sp ?? double.PositiveInfinity;
                 if (spDouble < MaxCurrent)
                 {
                     setCurrentValue = value < 0 ? 0 : value > spDouble ? spDouble : value;
@@ -587,9 +593,9 @@ namespace HDP135V6.Ver11
         {
             if (value == null) { return; }
             // Volts go out as hundredths in a little-endian 16-bit value: 12.34 V becomes 1234 =
-            // 0x04D2, sent as 0xD2 then 0x04. The cast truncates toward zero, and only values up
-            // to 327.67 V fit in a short.
-            var lowV = (short)(value * 100);
+            // 0x04D2, sent as 0xD2 then 0x04. The value is rounded to the nearest hundredth, and
+            // only values up to 327.67 V fit in a short.
+            var lowV = (short)Math.Round((double)value * 100);
 
             // The first byte of every frame equals the frame length: 4 here, 3 for one-byte
             // payloads, 2 for reads. The second byte is the command code.
@@ -601,7 +607,7 @@ namespace HDP135V6.Ver11
             if (value == null) { return; }
             // Amps go out as thousandths: 1.5 A becomes 1500 = 0x05DC, sent as 0xDC then 0x05.
             // Values up to 32.767 A fit.
-            var lowC = (short)(value * 1000);
+            var lowC = (short)Math.Round((double)value * 1000);
             byte[] buff = new byte[] { 4, 08, (byte)(lowC & 0xff), (byte)(lowC >> 8 & 0xff) };
             await adapter_Com.SendCmd(buff);
         }
@@ -635,10 +641,10 @@ namespace HDP135V6.Ver11
         {
             byte[] buff = new byte[] { 2, 0x0A };
             var rt = await SendCmdAndReadValue(buff);
-            // Assigning null to CurrentValue is ignored. So after a failed read this returns the
-            // previous reading (0 before any success), never null, and the poll loop computes
-            // power from that older current.
-            CurrentValue = (rt == null) ? rt : rt / 1000;
+            // After a failed read the previous reading (0 before any success) is stored again, so
+            // the current history gets a sample with the voltage and power ones. This never
+            // returns null, and the poll loop computes power from that older current.
+            CurrentValue = (rt == null) ? CurrentValue : rt / 1000;
             return CurrentValue;
         }
         public async Task<bool?> ReadOutputState()
@@ -727,14 +733,14 @@ namespace HDP135V6.Ver11
         public async Task SendOVP(double? value)
         {
             if (value == null) { return; }
-            var lowC = (short)(value * 100);
+            var lowC = (short)Math.Round((double)value * 100);
             byte[] buff = new byte[] { 4, 0x17, (byte)(lowC & 0xff), (byte)(lowC >> 8 & 0xff) };
             await adapter_Com.SendCmd(buff);
         }
         public async Task SendOCP(double? value)
         {
             if (value == null) { return; }
-            var lowC = (short)(value * 1000);
+            var lowC = (short)Math.Round((double)value * 1000);
             byte[] buff = new byte[] { 4, 0x18, (byte)(lowC & 0xff), (byte)(lowC >> 8 & 0xff) };
             await adapter_Com.SendCmd(buff);
         }

@@ -98,17 +98,21 @@ namespace HDP135V6.Ver11
 
         private void btn_program_begin_order_Click(object sender, RoutedEventArgs e)
         {
+            // A stop re-enables the start buttons at once, but the stopped run may still be ending;
+            // until it has, a click starts nothing.
+            if (!deviceData.ProgrammeRun.IsCompleted) { return; }
             deviceData.IsRunning= true;
             // The programme runs on a pool thread, so the click returns at once; IsRunning is set
             // before the task starts so pause and stop act on this run, and it disables the start
-            // buttons until the run ends.
-            Task.Run(async () =>{                await deviceData.ExecProgramDataAsync(false);            });
+            // buttons until the run ends or is stopped.
+            deviceData.ProgrammeRun = Task.Run(async () =>{                await deviceData.ExecProgramDataAsync(false);            });
         }
 
         private void btn_program_begin_loop_Click(object sender, RoutedEventArgs e)
         {
+            if (!deviceData.ProgrammeRun.IsCompleted) { return; }
             deviceData.IsRunning = true;
-            Task.Run(async () => { await deviceData.ExecProgramDataAsync(true ); });
+            deviceData.ProgrammeRun = Task.Run(async () => { await deviceData.ExecProgramDataAsync(true ); });
         }
 
         private void DataGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)

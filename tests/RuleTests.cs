@@ -42,6 +42,13 @@ namespace HDP135V6.Ver11.Tests
             data.SetCurrentValue = 1;
             data.SetValtagValue = 50;
             Assert.Equal(SingleDeviceData.MaxValtag, data.SetValtagValue);
+            // A blanked set point leaves the other one capped by its own range alone.
+            data.SetCurrentValue = null;
+            data.SetValtagValue = 5;
+            Assert.Equal(5, data.SetValtagValue);
+            data.SetValtagValue = null;
+            data.SetCurrentValue = 2;
+            Assert.Equal(2, data.SetCurrentValue);
         }
 
         [Fact]

@@ -13,8 +13,14 @@ namespace HDP135V6.Ver11.Tests
             var device = pair.Device;
             await device.SendVoltag(12.34);
             await device.SendCurrent(1.5);
-            Assert.Equal(12.34, await device.ReadSetValtag());
-            Assert.Equal(1.5, await device.ReadSetCurrent());
+            // Two reads at once each get their own reply.
+            var setPoints = await Task.WhenAll(device.ReadSetValtag(), device.ReadSetCurrent());
+            Assert.Equal(new double?[] { 12.34, 1.5 }, setPoints);
+            // 0.29 V and 1.005 A times 100 and 1000 fall just below whole numbers in binary.
+            await device.SendVoltag(0.29);
+            await device.SendCurrent(1.005);
+            Assert.Equal(0.29, await device.ReadSetValtag());
+            Assert.Equal(1.005, await device.ReadSetCurrent());
         }
 
         [Fact]
@@ -36,12 +42,12 @@ namespace HDP135V6.Ver11.Tests
         {
             using var pair = new SerialPair("HDP135V6S");
             var device = pair.Device;
-            await device.SendOVP(30.5);
-            await device.SendOCP(5.25);
+            await device.SendOVP(4.35);
+            await device.SendOCP(2.01);
             await device.SendOVPState(1);
             await device.SendOCPState(0);
-            Assert.Equal(30.5, await device.ReadSetOVP());
-            Assert.Equal(5.25, await device.ReadSetOCP());
+            Assert.Equal(4.35, await device.ReadSetOVP());
+            Assert.Equal(2.01, await device.ReadSetOCP());
             Assert.True(await device.ReadDeviceOVPState());
             Assert.False(await device.ReadDeviceOCPState());
             await device.SendOVPState(0);
