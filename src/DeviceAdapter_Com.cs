@@ -205,8 +205,8 @@ namespace HDP135V6.Ver11
                 sendCmdList.Add(0xFF);
                 sendCmdList.AddRange(sendCmd);
 
-                byte[] sendCmd2 = sendCmdList.ToArray();
-                serialPort.Write(sendCmd2, 0, sendCmd2.Length);
+                byte[] frame = sendCmdList.ToArray();
+                serialPort.Write(frame, 0, frame.Length);
                 // Blocks the calling thread 100 ms under the lock, so concurrent senders are
                 // spaced at least that far apart.
                 Thread.Sleep(100);

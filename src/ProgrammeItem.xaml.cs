@@ -77,10 +77,10 @@ namespace HDP135V6.Ver11
             set {
 
                 //最大电流是 MaxPower / Valtag
-                double MaxValtagByCurrent = (double)(SingleDeviceData.MaxPower / _valtag ?? double.MaxValue);
-                if (MaxValtagByCurrent < SingleDeviceData.MaxCurrent)
+                double MaxCurrentByValtag = (double)(SingleDeviceData.MaxPower / _valtag ?? double.MaxValue);
+                if (MaxCurrentByValtag < SingleDeviceData.MaxCurrent)
                 {
-                    _current = (value < 0 ? 0 : (value.GetValueOrDefault() > MaxValtagByCurrent) ? MaxValtagByCurrent : value);
+                    _current = (value < 0 ? 0 : (value.GetValueOrDefault() > MaxCurrentByValtag) ? MaxCurrentByValtag : value);
                 }
                 else
                 {

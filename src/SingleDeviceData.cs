@@ -119,10 +119,10 @@ namespace HDP135V6.Ver11
                 // This needs Application.Current, with the first merged dictionary holding both
                 // keys. While paused the label is the continue text, while running it is the pause
                 // text, and when stopped it is empty.
-                var rs = Application.Current.Resources.MergedDictionaries[0];
-                var v1 = rs[("PROGRAM_CONTI")].ToString();
-                var v2 = rs[("PROGRAM_PAUSE")].ToString();
-                IsPauseString = isPause.HasValue ? (isPause == true ? v1 : v2) : "";
+                var resources = Application.Current.Resources.MergedDictionaries[0];
+                var continueText = resources[("PROGRAM_CONTI")].ToString();
+                var pauseText = resources[("PROGRAM_PAUSE")].ToString();
+                IsPauseString = isPause.HasValue ? (isPause == true ? continueText : pauseText) : "";
                 OnPropertyChanged("IsPauseString");
             }
         }
@@ -134,10 +134,10 @@ namespace HDP135V6.Ver11
         /// </summary>
         public Task ProgrammeRun { get; set; } = Task.CompletedTask;
         private bool isSelectDevice;
-        public bool IsSelectdevice
+        public bool IsSelectDevice
         {
             get { return isSelectDevice; }
-            set { isSelectDevice = value; OnPropertyChanged("IsSelectdevice"); }
+            set { isSelectDevice = value; OnPropertyChanged("IsSelectDevice"); }
         }
 
         public List<double> ValtagDataList_all { get; private set; } = new List<double>();
@@ -264,20 +264,20 @@ namespace HDP135V6.Ver11
                 OnPropertyChanged("SetCurrentValue");
             }
         }
-        private double? deviceSetVCurrentValue = 0;
+        private double? deviceSetCurrentValue = 0;
         public double? DeviceSetCurrentValue
         {
-            get { return deviceSetVCurrentValue; }
+            get { return deviceSetCurrentValue; }
             set
             {
                 if (value == null)
                 {
-                    deviceSetVCurrentValue = value;
+                    deviceSetCurrentValue = value;
                 }
                 else
                 {
-                    if (deviceSetVCurrentValue != null && Math.Abs((double)deviceSetVCurrentValue - (double)value) < 0.0001) { return; }
-                    deviceSetVCurrentValue = Math.Round((double)value, digits_c);
+                    if (deviceSetCurrentValue != null && Math.Abs((double)deviceSetCurrentValue - (double)value) < 0.0001) { return; }
+                    deviceSetCurrentValue = Math.Round((double)value, digits_c);
                 }
                 OnPropertyChanged("DeviceSetCurrentValue");
             }
@@ -804,18 +804,18 @@ namespace HDP135V6.Ver11
             double minVal = 20;
             double addvalue = 0.2;
             double addCurrentValue = 0.1;
-            ChartValues<double> a = new ChartValues<double>();
-            ChartValues<double> b = new ChartValues<double>();
-            ChartValues<double> c = new ChartValues<double>();
+            ChartValues<double> valtags = new ChartValues<double>();
+            ChartValues<double> currents = new ChartValues<double>();
+            ChartValues<double> powers = new ChartValues<double>();
             for (int i = 0; i < MaxShowDataCount; i++)
             {
                 startVal += addvalue;
                 startCur += addCurrentValue;
                 // Power is truncated to a whole number: 25.2 V × 1.1 A = 27.72 gives 27.
                 startPower = Math.Abs((int)(startVal * startCur));
-                a.Add(startVal);
-                b.Add(startCur);
-                c.Add(startPower);
+                valtags.Add(startVal);
+                currents.Add(startCur);
+                powers.Add(startPower);
                 // The direction flips only after a value has left its band, so it can pass a bound
                 // by one step before turning back.
                 if (startVal > maxVal || startVal < minVal)
@@ -827,9 +827,9 @@ namespace HDP135V6.Ver11
                     addCurrentValue *= -1;
                 }
             }
-            ValtagDataList = a;
-            CurrentDataList = b;
-            PowerDataList = c;
+            ValtagDataList = valtags;
+            CurrentDataList = currents;
+            PowerDataList = powers;
         }
         private int lastDataCount;
         /// <summary>
@@ -859,15 +859,15 @@ namespace HDP135V6.Ver11
                 }
                 else
                 {
-                    var value1 = ValtagDataList_all.Skip(count - MaxShowDataCount);
-                    var value2 = CurrentDataList_all.Skip(count - MaxShowDataCount);
-                    var value3 = PowerDataList_all.Skip(count - MaxShowDataCount);
+                    var lastValtags = ValtagDataList_all.Skip(count - MaxShowDataCount);
+                    var lastCurrents = CurrentDataList_all.Skip(count - MaxShowDataCount);
+                    var lastPowers = PowerDataList_all.Skip(count - MaxShowDataCount);
                     ValtagDataList.Clear();
                     CurrentDataList.Clear();
                     PowerDataList.Clear();
-                    ValtagDataList.AddRange(value1);
-                    CurrentDataList.AddRange(value2);
-                    PowerDataList.AddRange(value3);
+                    ValtagDataList.AddRange(lastValtags);
+                    CurrentDataList.AddRange(lastCurrents);
+                    PowerDataList.AddRange(lastPowers);
                 }
             }
             catch (Exception ex)
@@ -906,18 +906,18 @@ namespace HDP135V6.Ver11
                 {
                     try
                     {
-                        var r1 = await ReadVoltag();
-                        if (r1 == null)
+                        var valtag = await ReadVoltag();
+                        if (valtag == null)
                         {
                             ConnectState = false;
                             await Task.Delay(2000);
                             continue;
                         }
                         ConnectState = true;
-                        var r2 = ReadCurrent().Result;
+                        var current = ReadCurrent().Result;
                         // This is null when the voltage is null. PowerValue stores that null but
                         // does not add it to the history.
-                        PowerValue = r1 * r2;
+                        PowerValue = valtag * current;
                         _ = ReadOutputState().Result;
                         _ = ReadSetValtag().Result;
                         _ = ReadSetCurrent().Result;
