@@ -87,14 +87,13 @@ namespace HDP135V6.Ver11
                 }
 
                 var res = await SendAndRead(new byte[] { 0x02, 0x20 });
-                ASCIIEncoding asciiEncoding = new ASCIIEncoding();
                 if (res.Item2 == null)
                 {
                     CloseCom();
                     return false;
                 }
 
-                string str = asciiEncoding.GetString(res.Item2);
+                string str = Encoding.ASCII.GetString(res.Item2);
                 bool boolRet = false;
                 // With no model remembered, any model that a branch below knows is accepted; once a
                 // model is set, only that same model is accepted on later checks.

@@ -55,7 +55,7 @@ namespace HDP135V6.Ver11
                 
 
                 //最大电压是 MaxPower / current
-                double MaxValtagByCurrent = (double)(SingleDeviceData.MaxPower/_current ?? double.MaxValue);
+                double MaxValtagByCurrent = SingleDeviceData.MaxPower / _current ?? double.MaxValue;
                 if (MaxValtagByCurrent < SingleDeviceData.MaxValtag)
                 {
                     _valtag = (value < 0 ? 0 : (value.GetValueOrDefault() > MaxValtagByCurrent) ? MaxValtagByCurrent : value);
@@ -77,7 +77,7 @@ namespace HDP135V6.Ver11
             set {
 
                 //最大电流是 MaxPower / Valtag
-                double MaxCurrentByValtag = (double)(SingleDeviceData.MaxPower / _valtag ?? double.MaxValue);
+                double MaxCurrentByValtag = SingleDeviceData.MaxPower / _valtag ?? double.MaxValue;
                 if (MaxCurrentByValtag < SingleDeviceData.MaxCurrent)
                 {
                     _current = (value < 0 ? 0 : (value.GetValueOrDefault() > MaxCurrentByValtag) ? MaxCurrentByValtag : value);

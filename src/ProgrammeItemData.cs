@@ -55,8 +55,7 @@ namespace HDP135V6.Ver11
                 }
                 else
                 {
-                    var maxPow = SingleDeviceData.MaxPower;
-                    var valtagMax = (double)(maxPow / _current);
+                    var valtagMax = (double)(SingleDeviceData.MaxPower / _current);
                     if (valtagMax < SingleDeviceData.MaxValtag)
                     {
                        _valtag = value < 0 ? 0 : value > valtagMax ? valtagMax : value;
@@ -104,8 +103,7 @@ namespace HDP135V6.Ver11
                 }
                 else
                 {
-                    var maxPow = SingleDeviceData.MaxPower;
-                    var currentMax = (double)(maxPow / _valtag);
+                    var currentMax = (double)(SingleDeviceData.MaxPower / _valtag);
                     if (currentMax < SingleDeviceData.MaxCurrent)
                     {
                         _current = value < 0 ? 0 : value > currentMax ? currentMax : value;

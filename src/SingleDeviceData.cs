@@ -93,7 +93,7 @@ namespace HDP135V6.Ver11
             {
                 isRunning = value;
                 OnPropertyChanged("IsRunning");
-                ButtonEnable = isRunning == true ? false : true;
+                ButtonEnable = !isRunning;
                 OnPropertyChanged("ButtonEnable");
                 // The running state is pushed to every programme item, and buttons stay disabled
                 // while running.
@@ -120,8 +120,8 @@ namespace HDP135V6.Ver11
                 // keys. While paused the label is the continue text, while running it is the pause
                 // text, and when stopped it is empty.
                 var resources = Application.Current.Resources.MergedDictionaries[0];
-                var continueText = resources[("PROGRAM_CONTI")].ToString();
-                var pauseText = resources[("PROGRAM_PAUSE")].ToString();
+                var continueText = resources["PROGRAM_CONTI"].ToString();
+                var pauseText = resources["PROGRAM_PAUSE"].ToString();
                 IsPauseString = isPause.HasValue ? (isPause == true ? continueText : pauseText) : "";
                 OnPropertyChanged("IsPauseString");
             }
@@ -180,8 +180,7 @@ namespace HDP135V6.Ver11
                 // the set current as it stands now. A set current of 0 gives Infinity here, so the
                 // plain MaxValtag clamp applies. With 5 A, 220 / 5 = 44 is above 35.2, so
                 // MaxValtag applies too. A null set current sets no cap, like 0.
-                var sp = MaxPower / setCurrentValue;
-                double spDouble = sp ?? double.PositiveInfinity;
+                double spDouble = MaxPower / setCurrentValue ?? double.PositiveInfinity;
                 if (spDouble < MaxValtag)
                 {
                     // A null value fails every comparison, so null is stored as is.
@@ -247,8 +246,7 @@ namespace HDP135V6.Ver11
                 // set voltage. At 0 V the quotient is Infinity and MaxCurrent applies. At 35.2 V,
                 // 220 / 35.2 = 6.25 is above 6.2, so MaxCurrent applies. A null set voltage sets no
                 // cap, like 0 V.
-                var sp = MaxPower / setValtagValue;
-                double spDouble = sp ?? double.PositiveInfinity;
+                double spDouble = MaxPower / setValtagValue ?? double.PositiveInfinity;
                 if (spDouble < MaxCurrent)
                 {
                     setCurrentValue = value < 0 ? 0 : value > spDouble ? spDouble : value;
@@ -457,8 +455,7 @@ namespace HDP135V6.Ver11
         }
         public async Task<bool?> TestDeviceConnect()
         {
-            var rt = await adapter_Com.TestDevice();
-            return rt;
+            return await adapter_Com.TestDevice();
         }
         /// <summary>
         /// 生成设备SN
