@@ -62,10 +62,10 @@ namespace HDP135V6.Ver11
                 SingleDeviceData.DeviceDataList.Add(singleDeviceData.SN, singleDeviceData);
                 // The grid is rebuilt before polling starts, so the panel exists when data
                 // arrives.
-                RePainMainPanel();
+                RePaintMainPanel();
 
                 singleDeviceData.BeginCollectDeviceData();//开始收集数据
-                singleDeviceData.BeginComputerChartDataAsync(); //开始计算画图数据
+                singleDeviceData.BeginComputeChartDataAsync(); //开始计算画图数据
 
             }));
         }
@@ -113,7 +113,7 @@ namespace HDP135V6.Ver11
                     SingleDeviceData.DeviceDataList.Add(singleDeviceData.SN, singleDeviceData);
 
                 }
-                RePainMainPanel();
+                RePaintMainPanel();
             }));
 
         }
@@ -135,14 +135,14 @@ namespace HDP135V6.Ver11
 
                 // Once the port is out of deviceDataDic, the next scan tests it again.
                 SingleDeviceData.DeviceDataList.Remove(deviceData.SN);
-                RePainMainPanel();
+                RePaintMainPanel();
 
 
             }));
         }
 
         //重新绘制主面板
-        private void RePainMainPanel()
+        private void RePaintMainPanel()
         {
             // An element can have only one parent, so panels are detached before the same
             // instances are re-added below.

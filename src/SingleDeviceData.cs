@@ -833,7 +833,7 @@ namespace HDP135V6.Ver11
         /// 计算表图中的数据
         /// </summary>
         /// <returns></returns>
-        public async Task ComputerChartDataAsync()
+        public async Task ComputeChartDataAsync()
         {
             try
             {
@@ -933,7 +933,7 @@ namespace HDP135V6.Ver11
                 }
             });
         }
-        public void BeginComputerChartDataAsync()
+        public void BeginComputeChartDataAsync()
         {
             Task.Run(async () =>
             {
@@ -941,13 +941,13 @@ namespace HDP135V6.Ver11
                 {
                     try
                     {
-                        await ComputerChartDataAsync();
+                        await ComputeChartDataAsync();
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex);
                         // The loop stops for good on the first exception that escapes
-                        // ComputerChartDataAsync.
+                        // ComputeChartDataAsync.
                         break;
                     }
                 }

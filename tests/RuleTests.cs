@@ -127,7 +127,7 @@ namespace HDP135V6.Ver11.Tests
             data.ValtagValue = value;
             data.CurrentValue = value / 10;
             data.PowerValue = value * value / 10;
-            await data.ComputerChartDataAsync();
+            await data.ComputeChartDataAsync();
         }
 
         [Fact]
@@ -160,7 +160,7 @@ namespace HDP135V6.Ver11.Tests
             Assert.Empty(data.ValtagDataList);
             Assert.Empty(data.CurrentDataList);
             Assert.Empty(data.PowerDataList);
-            await data.ComputerChartDataAsync();
+            await data.ComputeChartDataAsync();
             Assert.Empty(data.ValtagDataList);
             await AddSample(data, 7);
             Assert.Equal(new double[] { 7 }, data.ValtagDataList);
